@@ -32,7 +32,7 @@ class NativeUpdateBootstrap
         string file = Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
         // The trailing separator on the prefix stops a sibling folder whose name merely starts
         // with the root name from passing.
-        if (!file.StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+        if (!file.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             throw new Exception("Le chemin sort du dossier du logiciel.");
         // Walks from the file's folder up to the root itself, which also matches this prefix, and
         // rejects any existing folder that is a reparse point. A junction could otherwise redirect
