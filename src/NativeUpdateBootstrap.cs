@@ -116,8 +116,8 @@ class NativeUpdateBootstrap
             stop.Invoke();
             foreach (var item in existed) {
                 string target = Target(root, item.Key);
-                if (item.Value) File.WriteAllBytes(target, previous[item.Key]);
-                else if (File.Exists(target)) File.Delete(target);
+                if (previous.TryGetValue(item.Key, out byte[] old)) File.WriteAllBytes(target, old);
+                else if (!item.Value && File.Exists(target)) File.Delete(target);
             }
             start.Invoke();
             throw;

@@ -68,6 +68,20 @@ public class EnableNativeUpdatesTests
     }
 
     [Fact]
+    public void ApplyKeepsTheReadErrorAndRestartsWhenTheServiceFileIsStillLocked()
+    {
+        string root = Installed(), data = Folders.Data(), service = Path.Combine(root, "RenraRex-Service.exe");
+        Folders.Write(service, "old");
+        var files = new Dictionary<string, byte[]> { { "app/main.py", new byte[] { 1 } }, { "RenraRex-Service.exe", new byte[] { 2 } } };
+        var calls = new List<string>();
+        using (new FileStream(service, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.Throws<IOException>(() => Bootstrap.Apply(root, data, files, () => calls.Add("stop"), () => calls.Add("start")));
+        Assert.Equal(new[] { "stop", "stop", "start" }, calls);
+        Assert.Equal("old", File.ReadAllText(Path.Combine(root, "app", "main.py")));
+        Assert.Equal("old", File.ReadAllText(service));
+    }
+
+    [Fact]
     public void TargetRefusesNamesLeavingTheProgramFolder()
     {
         string root = Folders.Make();
