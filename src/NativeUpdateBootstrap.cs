@@ -57,12 +57,12 @@ class NativeUpdateBootstrap
         // Throws when the existing data is inconsistent. A folder with no data at all returns
         // false and does not stop the run.
         NativeInstallPolicy.ValidateData(data);
-        string backup = Path.Combine(data, "recovery", "status.json");
-        if (File.Exists(backup)) {
-            var b = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(backup));
+        string recoveryStatus = Path.Combine(data, "recovery", "status.json");
+        if (File.Exists(recoveryStatus)) {
+            var status = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(recoveryStatus));
             // A recovery status of "queued" or "running" means a backup or restore job is active,
             // so nothing is touched.
-            if (b.TryGetValue("state", out object bs) && (bs.ToString() == "queued" || bs.ToString() == "running"))
+            if (status.TryGetValue("state", out object state) && (state.ToString() == "queued" || state.ToString() == "running"))
                 throw new Exception("Une sauvegarde ou restauration est en cours. Attendez sa fin.");
         }
         if (File.Exists(Path.Combine(data, "updates", "maintenance")) ||
@@ -76,10 +76,10 @@ class NativeUpdateBootstrap
         // another process holds the file open. The service executable is skipped here; it is only
         // replaced after stop.
         foreach (string name in files.Keys) {
-            string p = Target(root, name);
-            if (File.Exists(p) && name != ("RenraRex-Service" + ".exe")) {
+            string target = Target(root, name);
+            if (File.Exists(target) && name != "RenraRex-Service.exe") {
                 try {
-                    using (var s = new FileStream(p, FileMode.Open, FileAccess.ReadWrite, FileShare.Read)) {}
+                    using (new FileStream(target, FileMode.Open, FileAccess.ReadWrite, FileShare.Read)) {}
                 }
                 catch (IOException) {
                     throw new Exception("Fermez les fenêtres RenraRex et Configuration et réseau, puis relancez ce programme. Aucun fichier n’a été modifié.");
@@ -87,20 +87,20 @@ class NativeUpdateBootstrap
             }
         }
         // UTC timestamp plus a 32-hex-digit GUID gives each run its own backup folder.
-        string recover = Path.Combine(data, "updates-private", "bootstrap-backups", DateTime.UtcNow.ToString("yyyyMMddHHmmss") + "-" + Guid.NewGuid().ToString("N"));
+        string backup = Path.Combine(data, "updates-private", "bootstrap-backups", DateTime.UtcNow.ToString("yyyyMMddHHmmss") + "-" + Guid.NewGuid().ToString("N"));
         var existed = new Dictionary<string, bool>();
         var previous = new Dictionary<string, byte[]>();
         // Called outside the try, so a failing stop throws before anything is saved or written.
         stop.Invoke();
         try {
             foreach (string name in files.Keys) {
-                string p = Target(root, name);
+                string target = Target(root, name);
                 // Records every target's prior state before any overwrite, so the rollback knows
                 // whether to rewrite old bytes or delete a newly created file.
-                existed[name] = File.Exists(p);
+                existed[name] = File.Exists(target);
                 if (existed[name]) {
-                    previous[name] = File.ReadAllBytes(p);
-                    string saved = Target(recover, name);
+                    previous[name] = File.ReadAllBytes(target);
+                    string saved = Target(backup, name);
                     Directory.CreateDirectory(Path.GetDirectoryName(saved));
                     File.WriteAllBytes(saved, previous[name]);
                 }
