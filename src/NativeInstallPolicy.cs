@@ -68,8 +68,8 @@ class NativeInstallPolicy
         if(!Regex.IsMatch(release,@"^2026\.10\.\d{8}\.\d{1,2}$"))return false;
         string root=Path.Combine(data,"updates-private"),installed=Path.Combine(root,"installed.json"),active=Path.Combine(root,"active.json");
         if(!File.Exists(installed)||!File.Exists(active)||Read(installed)["release"].ToString()!=release)return false;
-        long sequence=Convert.ToInt64(Read(active)["sequence"]);string[] p=release.Split('.');
-        if(sequence!=long.Parse(p[2])*100+long.Parse(p[3]))return false;
+        long sequence=Convert.ToInt64(Read(active)["sequence"]);string[] parts=release.Split('.');
+        if(sequence!=long.Parse(parts[2])*100+long.Parse(parts[3]))return false;
         string marker=Path.Combine(root,"releases",sequence.ToString(),"release.json");
         return File.Exists(marker)&&Read(marker)["release"].ToString()==release&&Read(marker)["engine"].ToString()=="windows-native-py312-pg16-v1";
     }

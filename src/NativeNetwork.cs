@@ -18,10 +18,10 @@ class NativeNetwork
     internal static bool PrivateIPv4(IPAddress address)
     {
         if (address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork) return false;
-        byte[] b = address.GetAddressBytes();
+        byte[] bytes = address.GetAddressBytes();
         // Matches the private ranges 10/8, 172.16/12 and 192.168/16. For example, 172.31.x.x
         // passes and 172.32.x.x does not.
-        return b[0]==10 || (b[0]==172 && b[1]>=16 && b[1]<=31) || (b[0]==192 && b[1]==168);
+        return bytes[0]==10 || (bytes[0]==172 && bytes[1]>=16 && bytes[1]<=31) || (bytes[0]==192 && bytes[1]==168);
     }
     internal static string[] Addresses()
     {
